@@ -14,11 +14,11 @@ namespace norteRo.Utilitaire.Tests
     public class MaterialViewTests : IDisposable
     {
         private readonly string nomBase = "mv_" + Guid.NewGuid().ToString("N");
+        private readonly string serveur = Environment.GetEnvironmentVariable("PG_CONNEXION");
         private readonly string chaineConnexion;
 
         public MaterialViewTests()
         {
-            string serveur = Environment.GetEnvironmentVariable("PG_CONNEXION");
             Executer(serveur, "CREATE DATABASE " + nomBase);
             chaineConnexion = new NpgsqlConnectionStringBuilder(serveur) { Database = nomBase }.ConnectionString;
             Executer(chaineConnexion, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../src/schema.sql")));
@@ -26,7 +26,7 @@ namespace norteRo.Utilitaire.Tests
 
         public void Dispose()
         {
-            Executer(Environment.GetEnvironmentVariable("PG_CONNEXION"), "DROP DATABASE " + nomBase + " WITH (FORCE)");
+            Executer(serveur, "DROP DATABASE " + nomBase + " WITH (FORCE)");
         }
 
         [Fact]
